@@ -6,7 +6,9 @@
 #include <stdlib.h>
 #include <string.h>
 
+#define ERROR_INVALID_HANDLE 6
 #define ERROR_MORE_DATA 234
+#define ERROR_FUNCTION_FAILED 1627
 #define MAX_HANDLES 4096
 
 typedef uint16_t wchar;
@@ -40,18 +42,23 @@ static int new_handle(int count)
 
 static int valid(int h) { return h > 0 && h < MAX_HANDLES && handles[h].used; }
 
+/* The index of the property whose name is the n characters at name, or count when there is none. */
+static int find_property(int h, const wchar *name, size_t n)
+{
+    int i = 0;
+    while (i < handles[h].count && (wlen(handles[h].names[i]) != n || memcmp(handles[h].names[i], name, n * sizeof(wchar)))) i++;
+    return i;
+}
+
 static const wchar *get_property(int h, const wchar *name, size_t n)
 {
-    for (int i = 0; i < handles[h].count; i++)
-        if (wlen(handles[h].names[i]) == n && !memcmp(handles[h].names[i], name, n * sizeof(wchar)))
-            return handles[h].values[i];
-    return NULL;
+    int i = find_property(h, name, n);
+    return i < handles[h].count ? handles[h].values[i] : NULL;
 }
 
 static void set_property(int h, const wchar *name, const wchar *value)
 {
-    int i = 0;
-    while (i < handles[h].count && (wlen(handles[h].names[i]) != wlen(name) || memcmp(handles[h].names[i], name, wlen(name) * sizeof(wchar)))) i++;
+    int i = find_property(h, name, wlen(name));
     if (i == handles[h].count)
     {
         handles[h].names = realloc(handles[h].names, (i + 1) * sizeof(wchar *));
@@ -97,14 +104,14 @@ unsigned MsiOpenPackageEx(const wchar *package, unsigned options, int *session)
 
 unsigned MsiGetProperty(int session, const wchar *name, wchar *buf, unsigned *cch)
 {
-    if (!valid(session)) return 6;
+    if (!valid(session)) return ERROR_INVALID_HANDLE;
     const wchar *value = get_property(session, name, wlen(name));
     return copy_out(value, wlen(value), buf, cch);
 }
 
 unsigned MsiSetProperty(int session, const wchar *name, const wchar *value)
 {
-    if (!valid(session)) return 6;
+    if (!valid(session)) return ERROR_INVALID_HANDLE;
     set_property(session, name, value ? value : (const wchar[]){ 0 });
     printf("PROPERTY CHANGE: "); print_utf8(name); printf(" = "); print_utf8(value); printf("\n");
     fflush(stdout);
@@ -120,7 +127,7 @@ unsigned MsiRecordGetFieldCount(int record) { return valid(record) ? handles[rec
 
 unsigned MsiRecordSetString(int record, unsigned field, const wchar *value)
 {
-    if (!valid(record) || field >= (unsigned)handles[record].count) return 1627;
+    if (!valid(record) || field >= (unsigned)handles[record].count) return ERROR_FUNCTION_FAILED;
     free(handles[record].values[field]);
     handles[record].values[field] = wdup(value, wlen(value));
     return 0;
@@ -139,7 +146,7 @@ unsigned MsiCloseHandle(int h)
 /* Field 0 is the template; each [NAME] becomes the value of that property, empty when unset. */
 unsigned MsiFormatRecord(int session, int record, wchar *buf, unsigned *cch)
 {
-    if (!valid(record)) return 6;
+    if (!valid(record)) return ERROR_INVALID_HANDLE;
     const wchar *t = handles[record].values[0];
     size_t n = wlen(t), length = 0;
     wchar *out = malloc((n + 1) * sizeof(wchar));
